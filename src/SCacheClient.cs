@@ -328,7 +328,7 @@ namespace FyCacheClient
             try
             {
                 byte[] requestId = null;
-                var senData = PackageCreater.PackSet(ref _byteAuth, key, DbIndex, data, ref requestId);
+                var senData = PackageCreater.PackSet(ref _byteAuth, key, DbIndex, ref data, ref requestId);
 
                 var freeConnect = ConnectPool.GetFreeConnect(IpAddress, Port);
 
