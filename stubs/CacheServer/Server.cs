@@ -154,10 +154,12 @@ namespace CacheServer
                 switch ((cmd[0], cmd[1]))
                 {
                     case (0, 0):
-                        int keyLen = BitConverter.ToUInt16(body, 0);
-                        lock (db)
-                            db[Encoding.UTF8.GetString(body, 2, keyLen)] = body[(2 + keyLen)..];
-                        return Reply(requestId, cmd, BitConverter.GetBytes(1));
+                        {
+                            int keyLen = BitConverter.ToUInt16(body, 0);
+                            lock (db)
+                                db[Encoding.UTF8.GetString(body, 2, keyLen)] = body[(2 + keyLen)..];
+                            return Reply(requestId, cmd, BitConverter.GetBytes(1));
+                        }
                     case (0, 1):
                         lock (db)
                             return Reply(requestId, cmd, db.GetValueOrDefault(key, new byte[0]));
@@ -174,7 +176,7 @@ namespace CacheServer
                             //2字节key长度 + key + 4字节value长度 + value
                             for (int index = 0; index < body.Length; count++)
                             {
-                                keyLen = BitConverter.ToUInt16(body, index);
+                                int keyLen = BitConverter.ToUInt16(body, index);
                                 key = Encoding.UTF8.GetString(body, index + 2, keyLen);
                                 index += 2 + keyLen;
                                 int valueLen = BitConverter.ToInt32(body, index);
