@@ -16,8 +16,15 @@ namespace FyCacheClient
         {
             try
             {
+                //本次请求id, 应答的前16字节
+                byte[] requestId = data.GetRange(20, 16).ToArray();
+
                 connect.Client.OnReceive = (simClient, frame) =>
                 {
+                    //只接收本次请求的应答
+                    if (!frame.Frame.AsSpan(0, 16).SequenceEqual(requestId))
+                        return;
+
                     CommandResponse resp = new CommandResponse();
 
                     if (frame.Frame[16] == 0)
@@ -25,13 +32,8 @@ namespace FyCacheClient
                         resp.Command = new byte[2] { data[17], data[18] };
                         resp.Data = frame.Frame.ReadBytes(19);
                     }
-                    else
-                    {
-                        int errorCode = BitConverter.ToInt32(frame.Frame, 17);
-                        string msg = Encoding.UTF8.GetString(frame.Frame, 21, frame.Frame.Length - 21);
-                        throw new Exception($"{errorCode}#{msg}");
-                    }
 
+                    //出错时Data为空, 回调照样执行并释放连接
                     callback(connect, resp);
                 };
 

@@ -34,9 +34,16 @@ namespace FyCacheClient
 
             try
             {
+                //本次请求id, 应答的前16字节
+                byte[] requestId = data.GetRange(20, 16).ToArray();
+
                 //回调赋值
                 simClient.OnReceive = (SimClient k, FrameInfo frame) =>
                 {
+                    //只接收本次请求的应答
+                    if (!frame.Frame.AsSpan(0, 16).SequenceEqual(requestId))
+                        return;
+
                     Frame = frame;
                     Continue();
                 };

@@ -171,9 +171,15 @@ namespace FyCacheClient
                     byte[] message = frame.Frame.ReadBytes(len);
 
                     //订阅属性中包含这个订阅则回调数据
-                    if (_subscribes.ContainsKey(subscribeTopic))
+                    Action<SubscribeMessage> receiveCallback = null;
+                    lock (_subscribes)
                     {
-                        _subscribes[subscribeTopic]?.Invoke(new SubscribeMessage()
+                        _subscribes.TryGetValue(subscribeTopic, out receiveCallback);
+                    }
+
+                    if (receiveCallback != null)
+                    {
+                        receiveCallback(new SubscribeMessage()
                         {
                             ClientId = clientId,
                             SubscribeTopic = subscribeTopic,
@@ -302,7 +308,8 @@ namespace FyCacheClient
                     {
                         if (callback != null)
                         {
-                            int result = BitConverter.ToInt32(response.Data);
+                            //出错或数据不足4字节时为-1
+                            int result = response.Data != null && response.Data.Length >= 4 ? BitConverter.ToInt32(response.Data) : -1;
                             callback(result);
                         }
                         
@@ -338,7 +345,8 @@ namespace FyCacheClient
                     {
                         if (callback != null)
                         {
-                            int result = BitConverter.ToInt32(response.Data);
+                            //出错或数据不足4字节时为-1
+                            int result = response.Data != null && response.Data.Length >= 4 ? BitConverter.ToInt32(response.Data) : -1;
                             callback(result);
                         }
                         

@@ -45,12 +45,28 @@ namespace FyCacheClient.Tests
         }
 
         [Fact]
-        public void WrongPasswordThrowsServerError()
+        public void ConnectAndAuthenticate()
         {
             using var client = new SCacheClient(_server.Port, USER, "wrong");
 
             var ex = Assert.Throws<Exception>(() => client.Set("a", Item("name", "Tom")));
             Assert.Equal($"{Server.AUTH_ERROR}#用户名或密码错误~", ex.Message);
+
+            //同一地址的另一个IPAddress实例取用池中空闲连接
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                new SCacheClient(IPAddress.Parse("127.0.0.1"), port, USER, PASSWORD).Dispose();
+                new SCacheClient(IPAddress.Parse("127.0.0.1"), port, USER, PASSWORD).Dispose();
+                listener.AcceptSocket();
+                Assert.False(listener.Pending());
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         [Fact]
@@ -91,6 +107,12 @@ namespace FyCacheClient.Tests
             _client.BeginSetB("b", bytes.ToArray(), setB.SetResult);
             Assert.Equal(1, await setB.Task.WaitAsync(TimeSpan.FromSeconds(5)));
             Assert.Equal("Ann", _client.Get("b")["name"].StringValue);
+
+            //服务端出错时回调得到-1
+            using var wrong = new SCacheClient(_server.Port, USER, "wrong");
+            var failed = new TaskCompletionSource<int>();
+            wrong.BeginSet("c", Item("name", "Tom"), failed.SetResult);
+            Assert.Equal(-1, await failed.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         }
 
         [Fact]
@@ -167,11 +189,43 @@ namespace FyCacheClient.Tests
                 using var client = new SCacheClient(((IPEndPoint)listener.LocalEndpoint).Port, USER, PASSWORD) { Timeout = 1 };
                 var ex = Assert.Throws<Exception>(() => client.Set("a", Item("name", "Tom")));
                 Assert.Equal("连接超时~", ex.Message);
+
+                //超时后迟到的应答不当作下一次请求的应答
+                listener.AcceptSocket();
+                using var stream = new NetworkStream(listener.AcceptSocket(), true);
+                byte[] late = ReadFrame(stream);
+                client.Timeout = 5;
+                var set = Task.Run(() => client.Set("a", Item("name", "Tom")));
+                byte[] next = ReadFrame(stream);
+                WriteSetReply(stream, late, 7);
+                Assert.False(set.Wait(500));
+                WriteSetReply(stream, next, 1);
+                Assert.Equal(1, set.Result);
             }
             finally
             {
                 listener.Stop();
             }
+        }
+
+        private static byte[] ReadFrame(NetworkStream stream)
+        {
+            byte[] len = new byte[4];
+            stream.ReadExactly(len);
+            byte[] frame = new byte[BitConverter.ToInt32(len)];
+            stream.ReadExactly(frame);
+            return frame;
+        }
+
+        /// <summary>
+        /// 应答: 请求id + 状态0 + 命令0,0 + int32
+        /// </summary>
+        private static void WriteSetReply(NetworkStream stream, byte[] request, int result)
+        {
+            var reply = new List<byte>(request[20..36]) { 0, 0, 0 };
+            reply.AddRange(BitConverter.GetBytes(result));
+            stream.Write(BitConverter.GetBytes(reply.Count));
+            stream.Write(reply.ToArray());
         }
     }
 }

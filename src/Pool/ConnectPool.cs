@@ -25,7 +25,7 @@ namespace FyCacheClient.Pool
                         foreach (var freeConn in FreeConnections)
                         {
                             //是同一服务器且空闲
-                            if (freeConn.Client.SimSocketInfo.RemoteEndPoint.Address == iPAddress
+                            if (freeConn.Client.SimSocketInfo.RemoteEndPoint.Address.Equals(iPAddress)
                                 && freeConn.Client.SimSocketInfo.RemoteEndPoint.Port == port
                                 && !freeConn.IsUsed)
                             {
