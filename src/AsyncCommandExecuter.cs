@@ -33,7 +33,7 @@ namespace FyCacheClient
                         resp.Data = frame.Frame.ReadBytes(19);
                     }
 
-                    //出错时Data为空, 回调照样执行并释放连接
+                    //出错时Data为空, 照样回调
                     callback(connect, resp);
                 };
 
