@@ -3,7 +3,6 @@ using FySystem.Extension;
 using FySystem.Net.SimSocket;
 using System;
 using System.Collections.Generic;
-using System.Text;
 
 namespace FyCacheClient
 {

@@ -11,7 +11,7 @@ namespace FyCacheClient
     /// </summary>
     internal class PackageCreater
     {
-        internal static byte[] ver = BitConverter.GetBytes((int)1);
+        internal static byte[] ver = BitConverter.GetBytes(1);
 
         internal static List<byte> PackSet(ref byte[] byteAuth, string key, ushort dbIndex, CSon data, ref byte[] requestId)
         {
