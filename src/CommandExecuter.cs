@@ -38,7 +38,7 @@ namespace FyCacheClient
                 byte[] requestId = data.GetRange(20, 16).ToArray();
 
                 //回调赋值
-                simClient.OnReceive = (SimClient k, FrameInfo frame) =>
+                simClient.OnReceive = (SimClient client, FrameInfo frame) =>
                 {
                     //只接收本次请求的应答
                     if (!frame.Frame.AsSpan(0, 16).SequenceEqual(requestId))

@@ -10,7 +10,7 @@ namespace FyCacheClient.Pool
     /// </summary>
     internal class ConnectPool
     {
-        private static List<Connect> FreeConnections = new List<Connect>(10);
+        private static List<Connect> Connections = new List<Connect>(10);
 
         internal static Connect GetFreeConnect(IPAddress iPAddress, int port)
         {
@@ -18,11 +18,11 @@ namespace FyCacheClient.Pool
 
             try
             {
-                lock (FreeConnections)
+                lock (Connections)
                 {   //有可用连接
-                    if (FreeConnections.Count > 0)
+                    if (Connections.Count > 0)
                     {
-                        foreach (var freeConn in FreeConnections)
+                        foreach (var freeConn in Connections)
                         {
                             //是同一服务器且空闲
                             if (freeConn.Client.SimSocketInfo.RemoteEndPoint.Address.Equals(iPAddress)
@@ -47,7 +47,7 @@ namespace FyCacheClient.Pool
                         freeConnection.Client.Connect();
 
                         //添加连接
-                        FreeConnections.Add(freeConnection);
+                        Connections.Add(freeConnection);
                     }
                 }
             }
