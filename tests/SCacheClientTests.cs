@@ -197,9 +197,9 @@ namespace FyCacheClient.Tests
                 client.Timeout = 5;
                 var set = Task.Run(() => client.Set("a", Item("name", "Tom")));
                 byte[] next = ReadFrame(stream);
-                WriteSetReply(stream, late, 7);
+                Server.Write(stream, Server.Reply(late[20..36], new byte[2], BitConverter.GetBytes(7)));
                 Assert.False(set.Wait(500));
-                WriteSetReply(stream, next, 1);
+                Server.Write(stream, Server.Reply(next[20..36], new byte[2], BitConverter.GetBytes(1)));
                 Assert.Equal(1, set.Result);
             }
             finally
@@ -215,17 +215,6 @@ namespace FyCacheClient.Tests
             byte[] frame = new byte[BitConverter.ToInt32(len)];
             stream.ReadExactly(frame);
             return frame;
-        }
-
-        /// <summary>
-        /// 应答: 请求id + 状态0 + 命令0,0 + int32
-        /// </summary>
-        private static void WriteSetReply(NetworkStream stream, byte[] request, int result)
-        {
-            var reply = new List<byte>(request[20..36]) { 0, 0, 0 };
-            reply.AddRange(BitConverter.GetBytes(result));
-            stream.Write(BitConverter.GetBytes(reply.Count));
-            stream.Write(reply.ToArray());
         }
     }
 }

@@ -124,7 +124,7 @@ namespace CacheServer
         /// <summary>
         /// 写一帧, 同一连接的写不交错
         /// </summary>
-        private static void Write(NetworkStream stream, byte[] data)
+        public static void Write(NetworkStream stream, byte[] data)
         {
             byte[] frame = new byte[data.Length + 4];
             BitConverter.GetBytes(data.Length).CopyTo(frame, 0);
@@ -238,7 +238,7 @@ namespace CacheServer
             return streams.Count;
         }
 
-        private static byte[] Reply(byte[] requestId, byte[] cmd, byte[] body)
+        public static byte[] Reply(byte[] requestId, byte[] cmd, byte[] body)
         {
             return requestId.Concat(new byte[] { 0 }).Concat(cmd).Concat(body).ToArray();
         }
